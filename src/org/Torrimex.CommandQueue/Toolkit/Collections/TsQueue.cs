@@ -87,9 +87,8 @@ namespace Torrimex.Toolkit.Collections
 						_Reader.Name = _ThreadName;
 
 						// Start the worker thread.
+						_Reader.Start();
 					}
-
-					_Reader.Start();
 				}
 				else
 				{
