@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 using Torrimex.Toolkit.Collections;
 
 namespace Torrimex.Navsuite.CommandQueue

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Threading;
-using System.Runtime.CompilerServices;
 
 namespace Torrimex.Toolkit.Collections
 {
